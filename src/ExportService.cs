@@ -78,7 +78,7 @@ internal static class ExportService
                 var b = line.Bounds;
                 // Bounds are in image pixels and may overshoot the edge by up to .01 to allow for
                 // float rounding. NaN, infinite, non-positive or negative values are rejected.
-                if (!float.IsFinite(b.X) || !float.IsFinite(b.Y) || !float.IsFinite(b.Width) || !float.IsFinite(b.Height) ||
+                if (new[] { b.X, b.Y, b.Width, b.Height }.Any(v => float.IsNaN(v) || float.IsInfinity(v)) ||
                     b.Width <= 0 || b.Height <= 0 || b.X < 0 || b.Y < 0 || b.Right > image.Width + .01 || b.Bottom > image.Height + .01)
                     throw new InvalidOperationException(L.T("Las posiciones del texto OCR no son válidas."));
             }
@@ -141,7 +141,7 @@ internal static class ExportService
         {
             foreach (var line in searchable)
             {
-                var runes = line.Text.EnumerateRunes().ToArray();
+                var runes = Enumerable.Range(0, line.Text.Length).Where(i => !char.IsLowSurrogate(line.Text, i)).Select(i => new { Value = char.ConvertToUtf32(line.Text, i) }).ToArray();
                 var hex = new StringBuilder();
                 foreach (var rune in runes)
                 {

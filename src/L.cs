@@ -142,8 +142,8 @@ internal static class L
                 var source = spanish[key];
                 // Placeholders are compared as sorted lists, so translations may reorder "{0} de
                 // {1}" but must keep every index and its count.
-                var sourceArgs = Regex.Matches(source, @"\{\d+\}").Select(m => m.Value).Order().ToArray();
-                var translatedArgs = Regex.Matches(text, @"\{\d+\}").Select(m => m.Value).Order().ToArray();
+                var sourceArgs = Regex.Matches(source, @"\{\d+\}").Cast<Match>().Select(m => m.Value).Order().ToArray();
+                var translatedArgs = Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).Order().ToArray();
                 if (!sourceArgs.SequenceEqual(translatedArgs)) throw new Exception("Different placeholders: " + code + ": " + key);
             }
         }

@@ -52,7 +52,7 @@ internal sealed class LicenseForm:Form
   actions.Controls.Add(activate);actions.Controls.Add(import);actions.Controls.Add(terms);stack.Controls.Add(actions);
   // Enabled only while terms are still required, so a trial can't restart once running, expired or
   // replaced by a licence.
-  var trial=new Button{Text=L.T("Comenzar prueba de 15 días"),Enabled=Licenses.Current.Status.Kind==LicenseKind.TermsRequired};AppTheme.Button(trial);trial.Click+=(_,_)=>{
+  var trial=new Button{Text=L.T("Comenzar prueba de 15 días"),Enabled=Licenses.Current.Status.Kind==LicenseKind.NotStarted};AppTheme.Button(trial);trial.Click+=(_,_)=>{
    // StartTrial receives the checkbox state; its InvalidOperationException message is shown as is,
    // other failures are treated as a save error.
    try{Licenses.Current.StartTrial(accepted.Checked);DialogResult=DialogResult.OK;Close();}

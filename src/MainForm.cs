@@ -265,7 +265,7 @@ internal sealed class MainForm : Form
         Disposed += (_, _) => L.Changed -= RefreshLicense;
         Shown += (_, _) =>
         {
-            if (Licenses.Current.Status.Kind == StatusKind.Missing)
+            if (Licenses.Current.Status.Kind == LicenseKind.NotStarted)
             {
                 using var form = new LicenseForm();
                 form.ShowDialog(this);
@@ -432,8 +432,8 @@ internal sealed class MainForm : Form
         {
             // A hotkey that arrives during exit or while the exit prompt is open is ignored, so no
             // capture or recording starts while the app is closing.
-            if (m.WParam == CaptureHotkeyId) _ = CaptureAsync();
-            else if (m.WParam == VideoHotkeyId)
+            if ((int)m.WParam == CaptureHotkeyId) _ = CaptureAsync();
+            else if ((int)m.WParam == VideoHotkeyId)
             {
                 ShowVideo();
                 // ShowVideo has just created the form if needed, so video is set here unless
