@@ -89,10 +89,10 @@ public sealed class Recorder : IDisposable
         var height = options.OutputOptions?.OutputFrameSize?.Height ?? area.Height;
         var audio = options.AudioOptions is { IsAudioEnabled: true } a && (a.IsOutputDeviceEnabled || a.IsInputDeviceEnabled);
         var segment = Path.Combine(Path.GetTempPath(), "segment-" + Guid.NewGuid().ToString("N") + ".mp4");
-        // Fragmented MP4, so that a segment of an ffmpeg that dies can still be joined for recovery.
+        // Fragmented MP4 written out each second, so that what an ffmpeg that dies recorded can still be joined for recovery.
         var arguments = $"-y -loglevel error -f x11grab -framerate {options.VideoEncoderOptions?.Framerate ?? 30} -video_size {area.Width}x{area.Height} " +
             $"-i {Environment.GetEnvironmentVariable("DISPLAY")}+{area.X},{area.Y} " + (audio ? "-f lavfi -i anullsrc=r=48000:cl=stereo -c:a aac " : "") +
-            $"-vf scale=-2:{height} -c:v libx264 -preset veryfast -pix_fmt yuv420p -movflags +frag_keyframe+empty_moov \"{segment}\"";
+            $"-vf scale=-2:{height} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g {options.VideoEncoderOptions?.Framerate ?? 30} -flush_packets 1 -movflags +frag_keyframe+empty_moov \"{segment}\"";
         var process = new Process { StartInfo = new ProcessStartInfo("ffmpeg", arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true }, EnableRaisingEvents = true };
         var errors = new StringBuilder();
         process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };

@@ -27,10 +27,16 @@ public class VideoTests
     }
 
     [Fact]
-    public async Task AFailingRecorderFailsTheRecording()
+    public async Task AFailingRecorderFailsTheRecordingAndLeavesWhatItHadForRecovery()
     {
-        using var session = new VideoSession();
-        session.Start(VideoSession.Options(Screen.PrimaryScreen.DeviceName, new Rectangle(5000, 5000, 64, 64), 720, false, false));
+        var session = new VideoSession();
+        session.Start(VideoSession.Options(Screen.PrimaryScreen.DeviceName, null, 720, false, false));
+        await Task.Delay(2000);
+        Ui.Shell("pkill", "-KILL -f x11grab");
         await Assert.ThrowsAsync<IOException>(() => session.Completion);
+        session.PreserveForRecovery();
+        session.Dispose();
+        Assert.Contains("h264", Ui.Shell("ffprobe", $"-v error -show_entries stream=codec_name -of csv=p=0 \"{session.FilePath}\""));
+        File.Delete(session.FilePath);
     }
 }
