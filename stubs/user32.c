@@ -109,8 +109,8 @@ int RegisterHotKey(void *window, int id, unsigned int modifiers, unsigned int vk
     KeySym sym = keysym(vk);
     KeyCode code = sym ? XKeysymToKeycode(display, sym) : 0;
     unsigned int mask = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0) | (modifiers & 8 ? Mod4Mask : 0);
-    int taken = !code || count == 64;
     pthread_mutex_lock(&lock);
+    int taken = !code || count == 64;
     for (int i = 0; i < count; i++)
         if ((hotkeys[i].window == (Window)window && hotkeys[i].id == id) || (hotkeys[i].code == code && hotkeys[i].mask == mask)) taken = 1;
     if (!taken)
