@@ -88,11 +88,12 @@ public sealed class Recorder : IDisposable
         var area = options.OutputOptions?.SourceRect is { } r ? new Rectangle(monitor.X + (int)r.Left, monitor.Y + (int)r.Top, (int)r.Width, (int)r.Height) : monitor;
         var height = options.OutputOptions?.OutputFrameSize?.Height ?? area.Height;
         var audio = options.AudioOptions is { IsAudioEnabled: true } a && (a.IsOutputDeviceEnabled || a.IsInputDeviceEnabled);
+        var fps = options.VideoEncoderOptions?.Framerate ?? 30;
         var segment = Path.Combine(Path.GetTempPath(), "segment-" + Guid.NewGuid().ToString("N") + ".mp4");
         // Fragmented MP4 written out each second, so that what an ffmpeg that dies recorded can still be joined for recovery.
-        var arguments = $"-y -loglevel error -f x11grab -framerate {options.VideoEncoderOptions?.Framerate ?? 30} -video_size {area.Width}x{area.Height} " +
+        var arguments = $"-y -loglevel error -f x11grab -framerate {fps} -video_size {area.Width}x{area.Height} " +
             $"-i {Environment.GetEnvironmentVariable("DISPLAY")}+{area.X},{area.Y} " + (audio ? "-f lavfi -i anullsrc=r=48000:cl=stereo -c:a aac " : "") +
-            $"-vf scale=-2:{height} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g {options.VideoEncoderOptions?.Framerate ?? 30} -flush_packets 1 -movflags +frag_keyframe+empty_moov \"{segment}\"";
+            $"-vf scale=-2:{height} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g {fps} -flush_packets 1 -movflags +frag_keyframe+empty_moov \"{segment}\"";
         var process = new Process { StartInfo = new ProcessStartInfo("ffmpeg", arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true }, EnableRaisingEvents = true };
         var errors = new StringBuilder();
         process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
