@@ -1,7 +1,8 @@
-// Stand-in for ScreenRecorderLib (Windows only, not served here): the members that VideoSession calls,
-// recording through Debian's ffmpeg (x11grab of the monitor or the area, scaled to the output height,
-// libx264 and AAC in MP4). Audio devices are not rebuilt: a requested system or microphone track is
-// silence. Each stretch between a start or resume and a pause or stop is a segment; Stop joins them.
+// Stand-in for ScreenRecorderLib (Windows only, not served here): the members that VideoSession
+// calls, recording through Debian's ffmpeg (x11grab of the monitor or the area, scaled to the
+// output height, libx264 and AAC in MP4). Audio devices are not rebuilt: a requested system or
+// microphone track is silence. Each stretch between a start or resume and a pause or stop is a
+// segment; Stop joins them.
 using System.Diagnostics;
 using System.Drawing;
 using System.Text;
@@ -45,11 +46,8 @@ public sealed class VideoEncoderOptions
     public bool IsFixedFramerate { get; set; }
     public IVideoEncoder? Encoder { get; set; }
 }
-public sealed class RecordingCompleteEventArgs(string filePath) : EventArgs { public string FilePath { get; } = filePath; }
-public sealed class RecordingFailedEventArgs(string error, string filePath) : EventArgs
-{
-    public string Error { get; } = error; public string FilePath { get; } = filePath;
-}
+public sealed class RecordingCompleteEventArgs : EventArgs { }
+public sealed class RecordingFailedEventArgs(string error) : EventArgs { public string Error { get; } = error; }
 
 public sealed class Recorder : IDisposable
 {
@@ -74,11 +72,16 @@ public sealed class Recorder : IDisposable
     /// </summary>
     public void Stop() => Task.Run(() =>
     {
-        EndSegment();
-        lock (gate) { if (ended) return; ended = true; }
-        var error = Join();
-        if (error is null) OnRecordingComplete?.Invoke(this, new(path));
-        else OnRecordingFailed?.Invoke(this, new(error, path));
+        string? error;
+        try
+        {
+            EndSegment();
+            lock (gate) { if (ended) return; ended = true; }
+            error = Join();
+        }
+        catch (Exception e) { error = e.Message; }
+        if (error is null) OnRecordingComplete?.Invoke(this, new());
+        else OnRecordingFailed?.Invoke(this, new(error));
     });
 
     void Segment()
@@ -90,22 +93,27 @@ public sealed class Recorder : IDisposable
         var audio = options.AudioOptions is { IsAudioEnabled: true } a && (a.IsOutputDeviceEnabled || a.IsInputDeviceEnabled);
         var fps = options.VideoEncoderOptions?.Framerate ?? 30;
         var segment = Path.Combine(Path.GetTempPath(), "segment-" + Guid.NewGuid().ToString("N") + ".mp4");
-        // Fragmented MP4 written out each second, so that what an ffmpeg that dies recorded can still be joined for recovery.
+        // Fragmented MP4, written out each second: when ffmpeg dies, what it had recorded can
+        // still be joined for recovery.
         var arguments = $"-y -loglevel error -f x11grab -framerate {fps} -video_size {area.Width}x{area.Height} " +
             $"-i {Environment.GetEnvironmentVariable("DISPLAY")}+{area.X},{area.Y} " + (audio ? "-f lavfi -i anullsrc=r=48000:cl=stereo -c:a aac " : "") +
             $"-vf scale=-2:{height} -c:v libx264 -preset veryfast -tune zerolatency -pix_fmt yuv420p -g {fps} -flush_packets 1 -movflags +frag_keyframe+empty_moov \"{segment}\"";
         var process = new Process { StartInfo = new ProcessStartInfo("ffmpeg", arguments) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true }, EnableRaisingEvents = true };
         var errors = new StringBuilder();
         process.ErrorDataReceived += (_, e) => { lock (errors) errors.AppendLine(e.Data); };
-        // An ffmpeg that ends while it is still the one recording has failed, and fails the recording.
+        // An ffmpeg that ends while it is still the one recording has failed, and fails the
+        // recording.
         process.Exited += (_, _) =>
         {
             lock (gate) { if (ffmpeg != process || ended) return; ffmpeg = null; ended = true; }
+            using (process) process.WaitForExit();
             Join();
-            lock (errors) OnRecordingFailed?.Invoke(this, new("ffmpeg: " + errors.ToString().Trim(), path));
+            lock (errors) OnRecordingFailed?.Invoke(this, new("ffmpeg: " + errors.ToString().Trim()));
         };
         lock (gate) { ffmpeg = process; segments.Add(segment); }
-        process.Start();
+        // An ffmpeg that cannot start fails Record or Resume, and leaves no segment running.
+        try { process.Start(); }
+        catch { lock (gate) ffmpeg = null; process.Dispose(); throw; }
         process.BeginErrorReadLine();
     }
 
@@ -114,9 +122,10 @@ public sealed class Recorder : IDisposable
         Process? process;
         lock (gate) { process = ffmpeg; ffmpeg = null; }
         if (process is null) return;
-        try { process.StandardInput.Write('q'); process.StandardInput.Flush(); } catch (IOException) { }
+        try { process.StandardInput.Write('q'); process.StandardInput.Close(); } catch (IOException) { }
         if (!process.WaitForExit(15000)) process.Kill();
         process.WaitForExit();
+        process.Dispose();
     }
 
     /// <summary>
@@ -127,13 +136,17 @@ public sealed class Recorder : IDisposable
         var parts = segments.Where(File.Exists).ToArray();
         if (parts.Length == 0) return "ffmpeg: no video was recorded";
         var list = Path.GetTempFileName();
-        File.WriteAllLines(list, parts.Select(part => $"file '{part}'"));
-        using var join = Process.Start(new ProcessStartInfo("ffmpeg", $"-y -loglevel error -f concat -safe 0 -i \"{list}\" -c copy -movflags +faststart \"{path}\"") { UseShellExecute = false, RedirectStandardError = true })!;
-        var error = join.StandardError.ReadToEnd();
-        join.WaitForExit();
-        File.Delete(list);
-        foreach (var part in parts) File.Delete(part);
-        return join.ExitCode == 0 ? null : "ffmpeg: " + error.Trim();
+        try
+        {
+            File.WriteAllLines(list, parts.Select(part => $"file '{part}'"));
+            using var join = Process.Start(new ProcessStartInfo("ffmpeg", $"-y -loglevel error -f concat -safe 0 -i \"{list}\" -c copy -movflags +faststart \"{path}\"") { UseShellExecute = false, RedirectStandardError = true })!;
+            var error = join.StandardError.ReadToEnd();
+            join.WaitForExit();
+            foreach (var part in parts) File.Delete(part);
+            return join.ExitCode == 0 ? null : "ffmpeg: " + error.Trim();
+        }
+        catch (Exception e) { return "ffmpeg: " + e.Message; }
+        finally { File.Delete(list); }
     }
 
     public void Dispose()
@@ -142,6 +155,7 @@ public sealed class Recorder : IDisposable
         lock (gate) { ended = true; process = ffmpeg; ffmpeg = null; }
         if (process is { HasExited: false }) process.Kill();
         process?.WaitForExit();
+        process?.Dispose();
         foreach (var part in segments.Where(File.Exists)) File.Delete(part);
     }
 }
