@@ -51,13 +51,15 @@ internal sealed class Surface : FlowLayoutPanel
 }
 
 /// <summary>
-/// Section headings with a glyph of Font Awesome Free 6.7.2 Solid (SIL OFL 1.1), embedded as FontAwesome.Solid.ttf.
+/// Section headings with a glyph of Font Awesome Free 6.7.2 Solid (SIL OFL 1.1), embedded as
+/// FontAwesome.Solid.ttf.
 /// </summary>
 internal static class SectionIcons
 {
     static readonly Font Glyphs = Load();
     /// <summary>
-    /// libgdiplus (Mono) draws a private font only once fontconfig knows its file too, and then by name.
+    /// libgdiplus (Mono) draws a private font only once fontconfig knows its file too, and then by
+    /// name.
     /// </summary>
     [DllImport("libfontconfig.so.1")] static extern bool FcConfigAppFontAddFile(IntPtr config, string file);
     static Font Load()

@@ -9,8 +9,8 @@ namespace TotalScreenCatcher;
 internal enum CaptureMode { Rectangle, Window, FullScreen, Freeform }
 
 /// <summary>
-/// A borderless topmost window over the captured area that shows the frozen screenshot. Selection and
-/// Outline are in bitmap coordinates; Esc cancels, and an empty selection is not taken.
+/// A borderless topmost window over the captured area that shows the frozen screenshot. Selection
+/// and Outline are in bitmap coordinates; Esc cancels, and an empty selection is not taken.
 /// </summary>
 internal sealed class CaptureOverlay : Form
 {

@@ -5,7 +5,8 @@ using System.Text;
 namespace TotalScreenCatcher;
 
 /// <summary>
-/// Who made a capture and when; Software has no parentheses, since ExportService puts it into a PDF string.
+/// Who made a capture and when; Software has no parentheses, since ExportService puts it into a
+/// PDF string.
 /// </summary>
 internal sealed record MediaProvenance(string Id, DateTimeOffset CreatedUtc, string Software, string MediaType)
 {
@@ -15,7 +16,8 @@ internal sealed record MediaProvenance(string Id, DateTimeOffset CreatedUtc, str
 internal static class MediaMetadata
 {
     /// <summary>
-    /// The image as PNG, with tEXt chunks for the software, the creation time and the capture id right after IHDR.
+    /// The image as PNG, with tEXt chunks for the software, the creation time and the capture id
+    /// right after IHDR.
     /// </summary>
     public static void Png(Stream output, Image image, MediaProvenance provenance)
     {
@@ -39,7 +41,8 @@ internal static class MediaMetadata
 internal static class ClipboardImage
 {
     /// <summary>
-    /// The bitmap, and beside it the PNG with the provenance; the clipboard keeps its own copy of the image.
+    /// The bitmap, and beside it the PNG with the provenance; the clipboard keeps its own copy of
+    /// the image.
     /// </summary>
     public static void Copy(Image image, MediaProvenance provenance)
     {

@@ -3,7 +3,8 @@ using System.Runtime.InteropServices;
 namespace TotalScreenCatcher;
 
 /// <summary>
-/// user32 as on Windows; under Mono, App.config maps user32.dll to the X11 stand-in built from stubs/user32.c.
+/// user32 as on Windows; under Mono, App.config maps user32.dll to the X11 stand-in built from
+/// stubs/user32.c.
 /// </summary>
 internal static class Native
 {

@@ -11,14 +11,15 @@ internal sealed record PdfTextLine(string Text, RectangleF Bounds);
 internal static class PdfOcr
 {
     /// <summary>
-    /// The line's text made safe for the PDF text layer: no control characters or lone surrogates, runs of white space folded.
+    /// The line's text made safe for the PDF text layer: no control characters or lone surrogates,
+    /// runs of white space folded.
     /// </summary>
     public static string Clean(string text) => Regex.Replace(ExportService.CleanXmlText(text), @"[\s\p{Cc}]+", " ").Trim();
 }
 
 /// <summary>
-/// The review window of one capture: its own copy of the image, the recognised text, copies and exports.
-/// A busy window (OCR or a save running) does not close.
+/// The review window of one capture: its own copy of the image, the recognised text, copies and
+/// exports. A busy window (OCR or a save running) does not close.
 /// </summary>
 internal sealed class ResultForm : Form
 {
@@ -34,7 +35,7 @@ internal sealed class ResultForm : Form
         this.image = new Bitmap(image); this.provenance = provenance ?? MediaProvenance.Create("image/png"); this.document = document;
         AppTheme.Window(this); L.Set(this, "Captura {0}", number); AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink; MaximizeBox = false;
         var stack = AppTheme.Stack(16); stack.Dock = DockStyle.Fill;
-        stack.Controls.Add(new PictureBox { Image = new Bitmap(image), Size = new Size(600, 340), SizeMode = PictureBoxSizeMode.Zoom, BackColor = AppTheme.Soft, Margin = new Padding(0, 0, 0, 10) });
+        stack.Controls.Add(new PictureBox { Image = this.image, Size = new Size(600, 340), SizeMode = PictureBoxSizeMode.Zoom, BackColor = AppTheme.Soft, Margin = new Padding(0, 0, 0, 10) });
         this.text = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Size = new Size(600, 110), Text = (text ?? "").Replace("\r", "").Replace("\n", Environment.NewLine) };
         stack.Controls.Add(this.text);
         var actions = AppTheme.Row();
@@ -69,7 +70,8 @@ internal sealed class ResultForm : Form
         var lines = document?.Lines is { Count: > 0 } found ? found : null;
         await RunAsync(() => Task.Run(() =>
         {
-            // The whole file is made in memory first, so a failed export leaves no partial file behind.
+            // The whole file is made in memory first, so a failed export leaves no partial file
+            // behind.
             using var output = new MemoryStream();
             if (format == 1) MediaMetadata.Png(output, image, provenance);
             else if (format == 2) output.Write(Encoding.UTF8.GetBytes(content));

@@ -3,7 +3,8 @@ using System.Text.Json;
 namespace TotalScreenCatcher;
 
 /// <summary>
-/// The user's preferences, as JSON beside the licensing folder; a missing or unreadable file gives the defaults.
+/// The user's preferences, as JSON beside the licensing folder; a missing or unreadable file gives
+/// the defaults.
 /// </summary>
 internal sealed class Settings
 {
@@ -29,8 +30,8 @@ internal sealed class Settings
     }
 
     /// <summary>
-    /// Modifiers only Alt 1 | Ctrl 2 | Shift 4; the key is no modifier itself, and a letter or digit
-    /// needs at least one modifier.
+    /// Modifiers only Alt 1 | Ctrl 2 | Shift 4; the key is no modifier itself, and a letter or
+    /// digit needs at least one modifier.
     /// </summary>
     public static bool ValidShortcut(uint modifiers, uint key) =>
         (modifiers & ~7u) == 0 && key is > 0 and <= 0xFF &&

@@ -4,7 +4,8 @@ using ScreenRecorderLib;
 namespace TotalScreenCatcher;
 
 /// <summary>
-/// One recording through ScreenRecorderLib into a temporary MP4, deleted on Dispose unless kept for recovery.
+/// One recording through ScreenRecorderLib into a temporary MP4, deleted on Dispose unless kept
+/// for recovery.
 /// </summary>
 internal sealed class VideoSession : IDisposable
 {
@@ -23,8 +24,8 @@ internal sealed class VideoSession : IDisposable
     public Task Completion => completion.Task;
 
     /// <summary>
-    /// That monitor, or the area within it, at the output height (width kept in proportion), with the chosen
-    /// audio sources; MP4 with H.264 and AAC at 30 FPS.
+    /// That monitor, or the area within it, at the output height (width kept in proportion), with
+    /// the chosen audio sources; MP4 with H.264 and AAC at 30 FPS.
     /// </summary>
     public static RecorderOptions Options(string deviceName, Rectangle? crop, int height, bool systemAudio, bool microphone)
     {
@@ -66,7 +67,8 @@ internal sealed class VideoSession : IDisposable
     }
 
     /// <summary>
-    /// Copies the finished file; IOException and UnauthorizedAccessException reach the caller as they are.
+    /// Copies the finished file; IOException and UnauthorizedAccessException reach the caller as
+    /// they are.
     /// </summary>
     public void Save(string path) => File.Copy(FilePath, path, true);
 

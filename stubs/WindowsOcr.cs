@@ -1,7 +1,8 @@
 // Stand-in for the members of Windows.Graphics.Imaging and Windows.Media.Ocr (and the buffer and
 // rectangle types they take) that OcrService calls; Windows only. Recognition hands on to Debian's
-// tesseract (its TSV output gives words, lines and boxes), in the tesseract language that matches the
-// UI language, with English beside it.
+// tesseract (its TSV output gives words, lines and boxes), in the tesseract language that matches
+// CurrentUICulture (the user's locale, as Windows takes the profile's languages), with English
+// beside it.
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
@@ -20,7 +21,7 @@ namespace Windows.Foundation
 
 namespace Windows.Storage.Streams
 {
-    public interface IBuffer { uint Length { get; } }
+    public interface IBuffer { }
 }
 
 namespace System.Runtime.InteropServices.WindowsRuntime
@@ -28,7 +29,7 @@ namespace System.Runtime.InteropServices.WindowsRuntime
     public static class WindowsRuntimeBufferExtensions
     {
         public static IBuffer AsBuffer(this byte[] source) => new ByteBuffer(source);
-        internal sealed class ByteBuffer(byte[] bytes) : IBuffer { public byte[] Bytes { get; } = bytes; public uint Length => (uint)Bytes.Length; }
+        internal sealed class ByteBuffer(byte[] bytes) : IBuffer { public byte[] Bytes { get; } = bytes; }
     }
 }
 
@@ -93,7 +94,8 @@ namespace Windows.Media.Ocr
             header.CopyTo(image, 0);
             for (int i = 0, o = header.Length; i < bitmap.PixelWidth * bitmap.PixelHeight * 4; i += 4, o += 3)
                 for (var c = 0; c < 3; c++) image[o + c] = (byte)((bitmap.Pixels[i + 2 - c] * bitmap.Pixels[i + 3] + 255 * (255 - bitmap.Pixels[i + 3])) / 255);
-            // TSV columns: level, page, block, paragraph, line, word, left, top, width, height, confidence, text.
+            // TSV columns: level, page, block, paragraph, line, word, left, top, width, height,
+            // confidence, text.
             var words = Run($"stdin stdout -l {languages} tsv", image).Split('\n').Skip(1).Select(row => row.Split('\t'))
                 .Where(cells => cells.Length == 12 && cells[0] == "5" && cells[11].Trim().Length > 0).ToArray();
             return new OcrResult(words.GroupBy(cells => string.Join(".", cells.Skip(1).Take(4)))

@@ -1,6 +1,6 @@
-/* Stand-in for the user32.dll functions that Native.cs declares, as a native library for Mono on X11
-   (libX11). A hotkey is a key grab on the root window; its press is posted to the registered window
-   as WM_HOTKEY through the ClientMessage that Mono's Windows Forms turns into a message. */
+/* Stand-in for the user32.dll functions that Native.cs declares, as a native library for Mono on
+   X11 (libX11). A hotkey is a key grab on the root window; its press is posted to the registered
+   window as WM_HOTKEY through the ClientMessage that Mono's Windows Forms turns into a message. */
 #include <X11/Xlib.h>
 #include <X11/XKBlib.h>
 #include <X11/Xproto.h>
@@ -20,7 +20,8 @@ static const unsigned int named[][2] = { { 0x08, 0xFF08 }, { 0x09, 0xFF09 }, { 0
     { 0x1B, 0xFF1B }, { 0x20, 0x20 }, { 0x21, 0xFF55 }, { 0x22, 0xFF56 }, { 0x23, 0xFF57 }, { 0x24, 0xFF50 }, { 0x25, 0xFF51 },
     { 0x26, 0xFF52 }, { 0x27, 0xFF53 }, { 0x28, 0xFF54 }, { 0x2C, 0xFF61 }, { 0x2D, 0xFF63 }, { 0x2E, 0xFFFF } };
 
-/* Errors on this library's own connection are noted (a refused grab) or ignored; others go to Mono. */
+/* Errors on this library's own connection are noted (a refused grab) or ignored; others go to
+   Mono. */
 static int on_error(Display *d, XErrorEvent *e)
 {
     if (d != display) return previous ? previous(d, e) : 0;
@@ -102,13 +103,14 @@ int UnregisterHotKey(void *window, int id)
     return found;
 }
 
-/* FALSE where the id is in use, the combination is held here or by another X client, or X has no such key. */
+/* FALSE where the id is in use, the combination is held here or by another X client, or X has no
+   such key. */
 int RegisterHotKey(void *window, int id, unsigned int modifiers, unsigned int vk)
 {
     if (!start()) return 0;
     KeySym sym = keysym(vk);
     KeyCode code = sym ? XKeysymToKeycode(display, sym) : 0;
-    unsigned int mask = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0) | (modifiers & 8 ? Mod4Mask : 0);
+    unsigned int mask = (modifiers & 1 ? Mod1Mask : 0) | (modifiers & 2 ? ControlMask : 0) | (modifiers & 4 ? ShiftMask : 0);
     pthread_mutex_lock(&lock);
     int taken = !code || count == 64;
     for (int i = 0; i < count; i++)
