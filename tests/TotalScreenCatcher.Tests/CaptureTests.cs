@@ -5,46 +5,56 @@ namespace TotalScreenCatcher.Tests;
 public class CaptureTests
 {
     [Fact]
-    public void CaptureHotkeyPutsTheScreenOnTheClipboardAndOpensTheReview() => Ui.Run(() =>
+    public void CaptureHotkeyOutlastsAHeldNewShortcutAndPutsTheScreenOnTheClipboard() => Ui.Run(() =>
     {
         Ui.Trial();
         using var form = new MainForm();
         form.Show();
         ((ComboBox)form.Controls.Find("CaptureMode", true)[0]).SelectedIndex = (int)CaptureMode.FullScreen;
+        var field = Ui.All(form).OfType<TextBox>().Single();
+        Ui.Pump(() => false, 1);
+        var point = field.PointToScreen(new Point(field.Width / 2, field.Height / 2));
+        Ui.Shell("xdotool", $"mousemove {point.X} {point.Y} click 1 key ctrl+alt+k");
+        Assert.True(Ui.Pump(() => Ui.All(form).Any(c => c.Text == "Ctrl + Alt + K")));
+        // Meanwhile another window takes the combination.
+        using var other = new Form();
+        other.Show();
+        Assert.True(Native.RegisterHotKey(other.Handle, 1, Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.K));
+        Ui.Find<Button>(form, "Asignar atajo").PerformClick();
+        Native.UnregisterHotKey(other.Handle, 1);
+        Assert.Contains(Ui.All(form), c => c.Text == "El atajo está ocupado o reservado por Windows. Se conserva el anterior.");
         Ui.Pump(() => false, 1);
         Ui.Shell("xdotool", "key Print");
         Assert.True(Ui.Pump(() => form.PendingCaptureCount == 1));
         Assert.Contains(Ui.All(form), c => c.Text == "Captura copiada al portapapeles.");
+        Assert.Contains("PIXMAP", Ui.Shell("xclip", "-selection clipboard -o -t TARGETS", true));
         var review = Application.OpenForms.OfType<ResultForm>().Single();
         Assert.True(form.ClosePendingCaptures(_ => true));
         Assert.True(review.IsDisposed);
     });
 
     [Fact]
-    public void HotkeysAreExclusiveAndNeedAnXKey() => Ui.Run(() =>
+    public void WindowModeTakesExactlyTheWindowUnderTheCursor() => Ui.Run(() =>
     {
-        using var first = new Form();
-        using var second = new Form();
-        first.Show(); second.Show();
-        Assert.True(Native.RegisterHotKey(first.Handle, 5, Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.K));
-        Assert.False(Native.RegisterHotKey(second.Handle, 5, Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.K));
-        Assert.False(Native.RegisterHotKey(first.Handle, 5, Native.MOD_SHIFT, (uint)Keys.F8));
-        Assert.False(Native.RegisterHotKey(second.Handle, 6, Native.MOD_CONTROL, (uint)Keys.OemSemicolon));
-        Assert.True(Native.UnregisterHotKey(first.Handle, 5));
-        Assert.True(Native.RegisterHotKey(second.Handle, 5, Native.MOD_CONTROL | Native.MOD_ALT, (uint)Keys.K));
-        Assert.True(Native.UnregisterHotKey(second.Handle, 5));
-    });
-
-    [Fact]
-    public void WindowUnderTheCursorIsFoundWithItsScreenRectangle() => Ui.Run(() =>
-    {
-        using var window = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(130, 90, 320, 240), TopMost = true };
+        Ui.Trial();
+        using var window = new Form { StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(130, 90, 320, 240), BackColor = Color.Lime, TopMost = true };
         window.Show();
-        Ui.Pump(() => false, 1);
-        var found = Native.GetAncestor(Native.WindowFromPoint(new Point(200, 150)), Native.GA_ROOT);
-        Assert.True(Native.GetWindowRect(found, out var rect));
-        // With no window manager the X window is the client area, without a frame.
-        Assert.Equal(new Rectangle(window.Location, window.ClientSize), Rectangle.FromLTRB(rect.Left, rect.Top, rect.Right, rect.Bottom));
+        using var form = new MainForm();
+        form.Show();
+        ((ComboBox)form.Controls.Find("CaptureMode", true)[0]).SelectedIndex = (int)CaptureMode.Window;
+        using var click = new System.Windows.Forms.Timer { Interval = 100 };
+        click.Tick += (_, _) =>
+        {
+            if (!Application.OpenForms.OfType<CaptureOverlay>().Any(overlay => overlay.Visible)) return;
+            click.Stop();
+            Ui.Shell("xdotool", "mousemove 200 150 click 1");
+        };
+        click.Start();
+        Ui.Find<Button>(form, "＋  Nueva captura").PerformClick();
+        Assert.True(Ui.Pump(() => form.PendingCaptureCount == 1));
+        var image = (Bitmap)Ui.All(Application.OpenForms.OfType<ResultForm>().Single()).OfType<PictureBox>().Single().Image;
+        Assert.Equal(window.ClientSize, image.Size);
+        Assert.Equal((Color.Lime.ToArgb(), Color.Lime.ToArgb()), (image.GetPixel(0, 0).ToArgb(), image.GetPixel(image.Width - 1, image.Height - 1).ToArgb()));
     });
 
     [Fact]

@@ -9,7 +9,6 @@ public class ExportTests
     {
         using var image = new Bitmap(400, 100);
         var path = Path.Combine(Ui.Folder, "capture.pdf");
-        Directory.CreateDirectory(Ui.Folder);
         using (var file = File.Create(path)) ExportService.Pdf(file, image, null, [new PdfTextLine("Hola\u0007  mundo\t\uD800 ñandú 𝄞", new RectangleF(10, 10, 300, 30))]);
         Assert.Equal("Hola mundo ñandú 𝄞", Ui.Shell("pdftotext", $"\"{path}\" -").Trim());
     }
@@ -35,6 +34,20 @@ public class ExportTests
         Assert.Contains(">a &lt; b</w:t>", document);
         Assert.Contains(">segunda</w:t>", document);
     }
+
+    [Fact]
+    public void ReviewWindowSavesInTheFormatOfTheFileExtension() => Ui.Run(() =>
+    {
+        using var form = new MainForm();
+        using (var image = new Bitmap(50, 40)) form.PresentCaptureResult(image, "texto reconocido", MediaProvenance.Create("image/png"), null);
+        var review = Application.OpenForms.OfType<ResultForm>().Single();
+        var path = Path.Combine(Ui.Folder, "captura.docx");
+        using var answer = Ui.Answer(dialog => Ui.SaveAs(dialog, path));
+        Ui.Find<Button>(review, "Guardar…").PerformClick();
+        Assert.True(Ui.Pump(() => Ui.All(review).Any(c => c.Text == "Guardado en " + path)));
+        using var zip = new ZipArchive(File.OpenRead(path));
+        Assert.Contains(">texto reconocido</w:t>", new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd());
+    });
 
     [Fact]
     public void ExitAsksBeforeClosingReviewWindowsThatKeepTheirOwnImage() => Ui.Run(() =>
