@@ -218,7 +218,7 @@ internal sealed class VideoForm : Form
             // A faulted session is only cleaned up here if it is still the current one and no stop
             // is in progress; otherwise StopAsync or Dispose owns its disposal.
             if (IsDisposed || !ReferenceEquals(session, current) || finalizing) return;
-            OfferRecovery(current); current.Dispose(); session = null; timer.Stop(); SetControls(false); main.SetRecordingIndicator(false);
+            OfferRecovery(current); current.Dispose(); session = null; timer.Stop(); SetControls(false); pause.Text = L.T("Pausar"); main.SetRecordingIndicator(false);
             indicator.Text = L.T("La grabación falló. Revisá audio, permisos y espacio en disco."); Show();
         }
     }
