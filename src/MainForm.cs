@@ -166,7 +166,7 @@ internal sealed class MainForm : Form
             // Only Ctrl, Alt and Shift are recorded. The Windows key is ignored as a modifier, and
             // modifier keys pressed alone are skipped above so that they never become the key
             // itself.
-            pendingModifiers = (uint)((e.Control ? Native.MOD_CONTROL : 0) | (e.Alt ? Native.MOD_ALT : 0) | (e.Shift ? Native.MOD_SHIFT : 0));
+            pendingModifiers = (e.Control ? Native.MOD_CONTROL : 0) | (e.Alt ? Native.MOD_ALT : 0) | (e.Shift ? Native.MOD_SHIFT : 0);
             pendingKey = (uint)e.KeyCode;
             UpdateShortcut();
         };

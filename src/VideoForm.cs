@@ -57,7 +57,7 @@ internal sealed class VideoForm : Form
         var field = new TextBox { ReadOnly = true, Width = 260 }; var modifiers = settings.VideoModifiers; var key = settings.VideoKey;
         void ShowShortcut()
         {
-            field.Text = $"{((modifiers & 2u) != 0 ? "Ctrl + " : "")}{((modifiers & 1u) != 0 ? "Alt + " : "")}{((modifiers & 4u) != 0 ? L.T("Shift") + " + " : "")}{(Keys)key}";
+            field.Text = $"{((modifiers & Native.MOD_CONTROL) != 0 ? "Ctrl + " : "")}{((modifiers & Native.MOD_ALT) != 0 ? "Alt + " : "")}{((modifiers & Native.MOD_SHIFT) != 0 ? L.T("Shift") + " + " : "")}{(Keys)key}";
         }
         ShowShortcut(); field.KeyDown += (_, e) =>
         {
@@ -66,7 +66,7 @@ internal sealed class VideoForm : Form
             e.SuppressKeyPress = true; if (e.KeyCode is Keys.ControlKey or Keys.Menu or Keys.ShiftKey or Keys.LWin or Keys.RWin) return;
             // Bit values: Alt = 1, Ctrl = 2, Shift = 4. For example, Ctrl + Shift + R stores
             // modifiers 6 and the key code of R.
-            modifiers = (uint)((e.Control ? 2 : 0) | (e.Alt ? 1 : 0) | (e.Shift ? 4 : 0)); key = (uint)e.KeyCode; ShowShortcut();
+            modifiers = (e.Control ? Native.MOD_CONTROL : 0) | (e.Alt ? Native.MOD_ALT : 0) | (e.Shift ? Native.MOD_SHIFT : 0); key = (uint)e.KeyCode; ShowShortcut();
         };
         AppTheme.Input(field, 330); field.Margin = new Padding(0, 7, 12, 0);
         var assign = new Button { Text = L.T("Asignar") }; AppTheme.Button(assign);
