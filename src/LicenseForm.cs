@@ -75,7 +75,7 @@ internal sealed class TermsForm:Form
   AppTheme.Window(this);Size=new(800,620);MinimumSize=new(650,480);
   body=new RichTextBox{ReadOnly=true,Dock=DockStyle.Fill,Font=new("Segoe UI",10),BackColor=Color.White,DetectUrls=false};
   // Added after body so the fill control lays out around the docked button.
-  var close=new Button{Text=L.T("Cerrar"),Dock=DockStyle.Bottom};AppTheme.Button(close);close.Dock=DockStyle.Bottom;close.Click+=(_,_)=>Close();
+  var close=new Button{Text=L.T("Cerrar"),Dock=DockStyle.Bottom};AppTheme.Button(close);close.Click+=(_,_)=>Close();
   Controls.Add(body);Controls.Add(close);UpdateText();L.Changed+=UpdateText;Disposed+=(_,_)=>L.Changed-=UpdateText;
  }
  void UpdateText(){Text=L.T("Términos de licencia");body.Text=Licenses.Terms;}

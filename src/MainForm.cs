@@ -99,7 +99,6 @@ internal sealed class MainForm : Form
         mode.Items.AddRange([L.T("Rectángulo"), L.T("Ventana visible"), L.T("Pantalla completa"), L.T("Forma libre")]);
         mode.SelectedIndex = 0;
         AppTheme.Input(mode, 344);
-        mode.SelectedIndex = 0;
         mode.Name = "CaptureMode";
         capturePanel.Controls.Add(mode);
         var capture = new Button

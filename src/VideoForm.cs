@@ -77,7 +77,7 @@ internal sealed class VideoForm : Form
         row.Controls.Add(start); row.Controls.Add(pause); row.Controls.Add(stop); stack.Controls.Add(row);
         var status = new Surface(540) { Fill = AppTheme.Soft, Padding = new Padding(14, 10, 14, 10) };
         indicator.Font = new Font("Segoe UI Semibold", 9); indicator.Margin = Padding.Empty;
-        indicator.MaximumSize = new Size(510, 0); status.Controls.Add(indicator); stack.Controls.Add(status); stack.Controls.Add(AppTheme.Text(
+        status.Controls.Add(indicator); stack.Controls.Add(status); stack.Controls.Add(AppTheme.Text(
             L.T("Al detener elegís dónde guardar. Cancelar descarta el vídeo.\nLa X oculta los controles y la grabación continúa."), 540, 9, false, true));
         Controls.Add(stack);
         void OnLanguageChanged()
@@ -116,8 +116,7 @@ internal sealed class VideoForm : Form
 
     private static FlowLayoutPanel Row()
     {
-        var row = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
-        return row;
+        return new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false };
     }
 
     private void UpdateIndicator()
