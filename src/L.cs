@@ -1,18 +1,7 @@
-using System.Collections.Concurrent;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using System.Xml.Linq;
-using ScreenRecorderLib;
-using Clipboard = System.Windows.Forms.Clipboard;
-using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using Windows.Graphics.Imaging;
-
 
 namespace TotalScreenCatcher;
 

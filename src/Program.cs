@@ -1,8 +1,3 @@
-using Microsoft.Win32;
-using System.Drawing.Imaging;
-using System.Text.Json;
-using System.IO.Compression;
-
 namespace TotalScreenCatcher;
 
 sealed record LanguageOption(string Code, string Name)
